@@ -1,0 +1,7 @@
+internal class Module
+{
+    public static int y(int value)
+    {
+        return value;
+    }
+}

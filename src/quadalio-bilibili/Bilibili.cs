@@ -392,7 +392,7 @@ namespace bilibili
                         {
                             continue;
                         }
-                        string color = "#" + System.Convert.ToString(dec, 16);      // 数値 → 十六進数　に変換
+                        string color = "#" + System.Convert.ToString(dec, 16).PadLeft(6, '0');      // 数値 → 十六進数　に変換
                         mail += color;
                     }
                     string date = attributes[4];                    // Date Of Time

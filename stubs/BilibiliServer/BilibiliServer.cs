@@ -168,13 +168,13 @@ namespace BilibiliServer
             {
                 Send(stream, "200 OK", "text/xml", View(HttpUtility.ParseQueryString(uri.Query)["id"]));
             }
-            else if ((m = Regex.Match(route, @"^comment\.bilibili\.tv/([0-9]+)\.xml$")).Success && Video("cid", m.Groups[1].Value) != null)
+            else if ((m = Regex.Match(route, @"^comment\.bilibili\.tv/([0-9]+)\.xml$")).Success && Find("video", "cid", m.Groups[1].Value) != null)
             {
-                Send(stream, "200 OK", "text/xml", Comments(Video("cid", m.Groups[1].Value)), "Content-Encoding: deflate\r\n");
+                Send(stream, "200 OK", "text/xml", Comments(Find("video", "cid", m.Groups[1].Value)), "Content-Encoding: deflate\r\n");
             }
-            else if ((m = Regex.Match(route, @"^www\.bilibili\.tv/video/av([0-9]+)/index_1\.html$")).Success && Video("aid", m.Groups[1].Value) != null)
+            else if ((m = Regex.Match(route, @"^www\.bilibili\.tv/video/av([0-9]+)/index_1\.html$")).Success && Find("video", "aid", m.Groups[1].Value) != null)
             {
-                Send(stream, "200 OK", "text/html", Page(Video("aid", m.Groups[1].Value), user));
+                Send(stream, "200 OK", "text/html", Page(Find("video", "aid", m.Groups[1].Value), user));
             }
             else if (route == "secure.bilibili.tv/captcha")
             {
@@ -197,13 +197,13 @@ namespace BilibiliServer
             }
         }
 
-        private XmlElement Video(string attribute, string value)
+        private XmlElement Find(string element, string attribute, string value)
         {
-            foreach (XmlElement video in site.GetElementsByTagName("video"))
+            foreach (XmlElement e in site.GetElementsByTagName(element))
             {
-                if (video.GetAttribute(attribute) == value)
+                if (e.GetAttribute(attribute) == value)
                 {
-                    return video;
+                    return e;
                 }
             }
             return null;
@@ -214,7 +214,7 @@ namespace BilibiliServer
         /// </summary>
         private byte[] View(string id)
         {
-            XmlElement video = Video("aid", id);
+            XmlElement video = Find("video", "aid", id);
             XmlDocument doc = new XmlDocument();
             XmlElement info = doc.CreateElement("info");
             doc.AppendChild(info);
@@ -308,11 +308,7 @@ namespace BilibiliServer
             string code;
             bool codeOk = captchas.TryGetValue(session, out code) && code == form["vdcode"];
             captchas.Remove(session);
-            XmlElement account = null;
-            foreach (XmlElement a in site.GetElementsByTagName("account"))
-            {
-                account = a.GetAttribute("userid") == form["userid"] ? a : account;
-            }
+            XmlElement account = Find("account", "userid", form["userid"]);
             string page;
             if (!codeOk || account == null)
             {
@@ -339,7 +335,7 @@ namespace BilibiliServer
         /// </summary>
         private string Post(NameValueCollection form, string user)
         {
-            XmlElement video = Video("cid", form["cid"]);
+            XmlElement video = Find("video", "cid", form["cid"]);
             if (user == null || video == null)
             {
                 return "-101";

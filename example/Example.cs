@@ -65,8 +65,8 @@ namespace Example
                 }
                 else if (w[0] == "post" && w.Length == 5)
                 {
-                    await plugin.PostCommentAsync(w[1], w[4], w[3], long.Parse(w[2]));
-                    Console.WriteLine("posted");
+                    string result = await plugin.PostCommentAsync(w[1], w[4], w[3], long.Parse(w[2]));
+                    Console.WriteLine(result == "" ? "posted" : result);
                 }
                 else if (w[0] == "movie" && w.Length == 2)
                 {

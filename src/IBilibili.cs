@@ -147,6 +147,7 @@ namespace bilibili
             }
             catch
             {
+                return "投稿できませんでした。";
             }
             return "";
         }

@@ -36,9 +36,9 @@ namespace tests
         }
 
         // 認証画像を取り、そのコードを(人が画像から読むように)代役から読んでログインする。ビューアと同じく結果で isLogin を決める
-        private async Task<string> LoginAsync(CommentIPlugin plugin, string password, bool rightCode = true)
+        private async Task<string> LoginAsync(CommentIPlugin plugin, string password, bool rightCode = true, string account = "taro")
         {
-            plugin.account = "taro";
+            plugin.account = account;
             plugin.password = password;
             Assert.NotNull(await plugin.GetCaptchaAsync());
             string code = server.Captcha(plugin.container.GetCookies(new Uri("https://secure.bilibili.tv/"))["sid"].Value);
@@ -60,6 +60,7 @@ namespace tests
             CommentIPlugin plugin = new IBilibili();
             Assert.Null(await LoginAsync(plugin, "nico-nico"));
             Assert.NotNull(plugin.container.GetCookies(new Uri("http://www.bilibili.tv/"))["SESSDATA"]);
+            Assert.Null(await LoginAsync(new IBilibili(), "50%+&more", true, "hanako"));
         }
 
         [Fact]
@@ -103,17 +104,18 @@ namespace tests
         public async Task PostCommentOnlyWhenLoggedIn()
         {
             CommentIPlugin plugin = new IBilibili();
-            Assert.Equal("", await plugin.PostCommentAsync("100", "ログイン前", "", 500));
+            Assert.Equal("投稿できませんでした。", await plugin.PostCommentAsync("100", "ログイン前", "", 500));
             Assert.Null(await LoginAsync(plugin, "nico-nico"));
-            Assert.Equal("", await plugin.PostCommentAsync("100", "弾幕だよ", "ue big red", 1250));
+            Assert.Equal("投稿できませんでした。", await plugin.PostCommentAsync("999", "ない動画", "", 500));
+            Assert.Equal("", await plugin.PostCommentAsync("100", "弾幕 AT&T 1+1", "ue big red", 115));
 
             string xml = await plugin.GetCommentAsync("100", 1000);
             Assert.DoesNotContain("ログイン前", xml);
             foreach (XmlNode chat in Chats(xml))
             {
-                if (chat.InnerText == "弾幕だよ")
+                if (chat.InnerText == "弾幕 AT&T 1+1")
                 {
-                    Assert.Equal("1250", chat.Attributes["vpos"].Value);
+                    Assert.Equal("115", chat.Attributes["vpos"].Value);
                     Assert.Equal("ue big #ff0000", chat.Attributes["mail"].Value);
                     Assert.Equal("taro", chat.Attributes["user_id"].Value);
                     return;

@@ -68,8 +68,8 @@ namespace bilibili
                 string postdata = "act=login";
                 postdata += "&gourl=" + bilibili_url;
                 postdata += "&keeptime=604800";                                 // ログインを記憶する 7日間
-                postdata += "&userid=" + Account;                               // ログインユーザID
-                postdata += "&pwd=" + Password;                                 // ログインパスワード
+                postdata += "&userid=" + WebUtility.UrlEncode(Account);         // ログインユーザID
+                postdata += "&pwd=" + WebUtility.UrlEncode(Password);           // ログインパスワード
                 postdata += "&vdcode=" + Code;                                  // 認証コード
                 postdata += "&keeptime=2592000";                                // ログインを記憶する 30日間
 
@@ -302,7 +302,7 @@ namespace bilibili
             string cid = await GetCidAsync(MovieId, TimeOut);
             if (cid.Length == 0)
             {
-                return;
+                throw new WebException("cidが取得できませんでした。");
             }
 
             bilibiliXmlTag tag = ConvertnicoAttribute(Mail);            // コマンドをビリビリの属性に変換
@@ -310,7 +310,7 @@ namespace bilibili
             string fontsize = tag.FontSize;
             string color = tag.CommentColor;
             string date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-            string message = WebUtility.HtmlEncode(Comment);
+            string message = WebUtility.UrlEncode(WebUtility.HtmlEncode(Comment));
             double playTime = Vpos / 100d;                              // 1/100秒 → 秒
             Random rnd = new Random();
 
@@ -324,7 +324,11 @@ namespace bilibili
             postdata += "&fontsize=" + fontsize;
             postdata += "&date=" + date;
 
-            await PostReturnStringDataAsync(bilibili_dmpost_url, postdata, TimeOut, true, cc, null, "application/x-www-form-urlencoded");
+            string res = await PostReturnStringDataAsync(bilibili_dmpost_url, postdata, TimeOut, false, cc, null, "application/x-www-form-urlencoded");
+            if (res.StartsWith("-"))                                    // 投稿できなかったときは負のエラーコードが返る
+            {
+                throw new WebException(res);
+            }
         }
 
         /// <summary>
@@ -350,7 +354,7 @@ namespace bilibili
                 if (double.TryParse(attributes[0], out d))
                 {
                     int n;
-                    n = (int)((double)(d * 100));
+                    n = (int)Math.Round(d * 100);
                     string vpos = n.ToString();
                     string mail = "";
 
@@ -683,7 +687,10 @@ namespace bilibili
                                 ms.Write(LoadData, 0, bodyReadSize);
 
                             ms.Seek(0, SeekOrigin.Begin);
-                            return new Bitmap(ms);
+                            using (Bitmap image = new Bitmap(ms))
+                            {
+                                return new Bitmap(image);               // ms を閉じたあとも使えるよう、ストリームから離した写しを返す
+                            }
                         }
                     }
                 }
@@ -1034,7 +1041,12 @@ namespace bilibili
                     foreach (System.Xml.XmlNode node in nl)
                     {
                         string attr = GetCommentFromXmlNode(node.Attributes.GetNamedItem("bili-cid"));
-                        list.Add(GetCompressString(node.InnerText), attr);
+                        string page = GetCompressString(node.InnerText);
+                        if (page.Length == 0)                           // 「次へ」など数字のないリンクはページ番号でないので飛ばす
+                        {
+                            continue;
+                        }
+                        list.Add(page, attr);
                     }
 
                     foreach (string key in list.Keys)

@@ -331,7 +331,7 @@ namespace BilibiliServer
         }
 
         /// <summary>
-        /// interface.bilibili.tv/dmpost: ログインしていれば弾幕を保存して新しい id を、いなければ負のコードを返す
+        /// interface.bilibili.tv/dmpost: ログインしていれば弾幕を(HTML エンコードを解いて)保存して新しい id を、いなければ負のコードを返す
         /// </summary>
         private string Post(NameValueCollection form, string user)
         {
@@ -344,7 +344,7 @@ namespace BilibiliServer
             long date = new DateTimeOffset(DateTime.Parse(form["date"])).ToUnixTimeSeconds();
             XmlElement d = site.CreateElement("d");
             d.SetAttribute("p", string.Join(",", form["playTime"], form["mode"], form["fontsize"], form["color"], date, form["pool"], user, id));
-            d.InnerText = form["message"];
+            d.InnerText = WebUtility.HtmlDecode(form["message"]);         // プラグインは HTML エンコードして送る
             video.AppendChild(d);
             return id;
         }

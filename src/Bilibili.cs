@@ -660,7 +660,7 @@ namespace bilibili
             req.CookieContainer = cc;
             req.Timeout = (int)TimeOut;
             req.ReadWriteTimeout = req.Timeout * 2;
-            req.UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; WOW64; Trident/6.0)";
+            req.UserAgent = UserAgent;
             req.Referer = referer;
             return await GetHttpsImage(req);
         }
@@ -715,7 +715,7 @@ namespace bilibili
             HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uriString);
             req.Timeout = (int)TimeOut;
             req.ReadWriteTimeout = req.Timeout * 2;
-            req.UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; WOW64; Trident/6.0)";
+            req.UserAgent = UserAgent;
             if (cc == null)
             {
                 cc = new CookieContainer();
@@ -963,7 +963,7 @@ namespace bilibili
         private static async Task<string> 
             MovieHTMLDownload(string url, double TimeOut, CookieContainer cc = null)
         {
-            string movieURL = "http://www.bilibili.tv/video/av" + url + "/index_1.html";
+            string movieURL = bilibili_movie_url + url + "/index_1.html";
             HttpWebRequest req =(HttpWebRequest)WebRequest.Create(movieURL);
             if (cc != null)
             {
@@ -971,8 +971,8 @@ namespace bilibili
             }
             req.Timeout = (int)TimeOut;
             req.ReadWriteTimeout = req.Timeout * 2;
-            req.UserAgent = "Mozilla/5.0 (compatible; MSIE 10.0; Windows NT 6.1; WOW64; Trident/6.0)";
-            req.Referer = "http://www.bilibili.tv/";
+            req.UserAgent = UserAgent;
+            req.Referer = bilibili_url;
             req.Method = "GET";
             try
             {

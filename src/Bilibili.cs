@@ -275,7 +275,7 @@ namespace bilibili
         /// </summary>
         /// <param name="node">ノード</param>
         /// <returns>ノードの値</returns>
-        private static string GetCommentFromXmlNode(XmlNode node)
+        private static string GetNodeValue(XmlNode node)
         {
             string _s = "";
             try
@@ -483,8 +483,8 @@ namespace bilibili
             }
 
             //位置指定
-            MatchCollection t = Regex.Matches(attr, "blue");
-            if (Regex.Matches(attr, "ue").Count > t.Count)
+            MatchCollection blueMatches = Regex.Matches(attr, "blue");
+            if (Regex.Matches(attr, "ue").Count > blueMatches.Count)
             {
                 tag.Mode = "5";
             }
@@ -514,7 +514,7 @@ namespace bilibili
             }
 
             //色
-            if (t.Count > 0)
+            if (blueMatches.Count > 0)
             {
                 byte red, green, blue;
                 red = 0;
@@ -956,14 +956,14 @@ namespace bilibili
         /// <summary>
         /// 動画ページのHTMLを取得する
         /// </summary>
-        /// <param name="url">取得したい動画のID</param>
+        /// <param name="MovieId">取得したい動画のID</param>
         /// <param name="TimeOut">接続タイムアウト</param>
         /// <param name="cc">「GetCidforScrapAsync」を呼んで認可を取るために使用するcookie</param>
         /// <returns></returns>
         private static async Task<string> 
-            MovieHTMLDownload(string url, double TimeOut, CookieContainer cc = null)
+            MovieHTMLDownload(string MovieId, double TimeOut, CookieContainer cc = null)
         {
-            string movieURL = bilibili_movie_url + url + "/index_1.html";
+            string movieURL = bilibili_movie_url + MovieId + "/index_1.html";
             HttpWebRequest req =(HttpWebRequest)WebRequest.Create(movieURL);
             if (cc != null)
             {
@@ -1040,7 +1040,7 @@ namespace bilibili
                     Dictionary<string, string> list = new Dictionary<string, string>();
                     foreach (System.Xml.XmlNode node in nl)
                     {
-                        string attr = GetCommentFromXmlNode(node.Attributes.GetNamedItem("bili-cid"));
+                        string attr = GetNodeValue(node.Attributes.GetNamedItem("bili-cid"));
                         string page = GetCompressString(node.InnerText);
                         if (page.Length == 0)                           // 「次へ」など数字のないリンクはページ番号でないので飛ばす
                         {

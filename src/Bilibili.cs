@@ -73,8 +73,7 @@ namespace bilibili
                 postdata += "&vdcode=" + Code;                                  // 認証コード
                 postdata += "&keeptime=2592000";                                // ログインを記憶する 30日間
 
-                string data = await PostReturnStringDataAsync(https_bilibili_login_url, postdata, TimeOut, false, cc, https_bilibili_login_url);
-                string res = data;
+                string res = await PostReturnStringDataAsync(https_bilibili_login_url, postdata, TimeOut, false, cc, https_bilibili_login_url);
                 if (res.Contains("成功登录"))           // 成功
                 {
                     return null;
@@ -121,8 +120,7 @@ namespace bilibili
             string CommentURL = bilibili_comment_url + cid + ".xml";
 
             // 無効な文字を除外してXMLコードに変換する
-            string szbuff = await GetReturnStringDataAsync(CommentURL, cc, TimeOut, null);
-            string res = szbuff;
+            string res = await GetReturnStringDataAsync(CommentURL, cc, TimeOut, null);
             XmlDocument xdoc = new XmlDocument();
             xdoc.LoadXml(RemoveInvalidChar(res));
 
@@ -353,8 +351,7 @@ namespace bilibili
                 double d;
                 if (double.TryParse(attributes[0], out d))
                 {
-                    int n;
-                    n = (int)Math.Round(d * 100);
+                    int n = (int)Math.Round(d * 100);
                     string vpos = n.ToString();
                     string mail = "";
 
@@ -516,84 +513,43 @@ namespace bilibili
             //色
             if (blueMatches.Count > 0)
             {
-                byte red, green, blue;
-                red = 0;
-                green = 0;
-                blue = 255;
-
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(0, 0, 255);
             }
             else if (attr.IndexOf("red", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 255;
-                green = 0;
-                blue = 0;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(255, 0, 0);
             }
             else if (attr.IndexOf("pink", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 255;
-                green = 128;
-                blue = 128;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(255, 128, 128);
             }
             else if (attr.IndexOf("orange", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 255;
-                green = 192;
-                blue = 0;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(255, 192, 0);
             }
             else if (attr.IndexOf("yellow", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 255;
-                green = 255;
-                blue = 0;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(255, 255, 0);
             }
             else if (attr.IndexOf("green", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 0;
-                green = 128;
-                blue = 0;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(0, 128, 0);
             }
             else if (attr.IndexOf("cyan", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 0;
-                green = 255;
-                blue = 255;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(0, 255, 255);
             }
             else if (attr.IndexOf("purple", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 128;
-                green = 0;
-                blue = 128;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(128, 0, 128);
             }
             else if (attr.IndexOf("black", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 0;
-                green = 0;
-                blue = 0;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(0, 0, 0);
             }
             else if (attr.IndexOf("white", StringComparison.OrdinalIgnoreCase) >= 0)
             {
-                byte red, green, blue;
-                red = 255;
-                green = 255;
-                blue = 255;
-                tag.CommentColor = Convert_16RGB_To_Dec(red, green, blue);
+                tag.CommentColor = Convert_16RGB_To_Dec(255, 255, 255);
             }
             else
             {
@@ -835,7 +791,7 @@ namespace bilibili
                         using (StreamReader reader2 = new StreamReader(gzipStream, Encoding.UTF8))
                         {
                             //データ取得
-                            return strBuffer = strBuffer + reader2.ReadToEnd();
+                            return strBuffer + reader2.ReadToEnd();
                         }
                     }
                     else if (res.ContentEncoding == "deflate")
@@ -845,7 +801,7 @@ namespace bilibili
                         using (StreamReader reader2 = new StreamReader(dfStream, Encoding.UTF8))
                         {
                             //データ取得
-                            return strBuffer = strBuffer + reader2.ReadToEnd();
+                            return strBuffer + reader2.ReadToEnd();
                         }
                     }
                     else
@@ -853,14 +809,14 @@ namespace bilibili
                         using (StreamReader reader2 = new StreamReader(res.GetResponseStream(), Encoding.UTF8))
                         {
                             //データ取得
-                            return strBuffer = strBuffer + reader2.ReadToEnd();
+                            return strBuffer + reader2.ReadToEnd();
                         }
                     }
                 }
                 finally
                 {
                     if (res != null)
-                        ((IDisposable)res).Dispose();
+                        res.Dispose();
                 }
             });
         }

@@ -130,8 +130,7 @@ namespace bilibili
         {
             try
             {
-                var result = await Bilibili.GetCommentAsync(MovieId, container, timeout, isLogin);
-                return result;
+                return await Bilibili.GetCommentAsync(MovieId, container, timeout, isLogin);
             }
             catch
             {

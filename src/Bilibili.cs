@@ -245,7 +245,7 @@ namespace bilibili
             XmlNodeList tmp = xdoc.GetElementsByTagName(tag_name);
             if (tmp.Count > 0)
             {
-                return (tmp[0].InnerText);
+                return tmp[0].InnerText;
             }
             return "";
         }
@@ -341,7 +341,7 @@ namespace bilibili
             doc.AppendChild(packet);
 
             // dataはdタグそのもの
-            foreach (System.Xml.XmlNode data in datas)
+            foreach (XmlNode data in datas)
             {
 
                 string attr = GetAttributeValue(data.Attributes.GetNamedItem("p"));// [p]属性を取得
@@ -393,7 +393,7 @@ namespace bilibili
                         {
                             continue;
                         }
-                        string color = "#" + System.Convert.ToString(dec, 16).PadLeft(6, '0');      // 数値 → 十六進数　に変換
+                        string color = "#" + Convert.ToString(dec, 16).PadLeft(6, '0');      // 数値 → 十六進数　に変換
                         mail += color;
                     }
                     string date = attributes[4];                    // Date Of Time
@@ -787,7 +787,7 @@ namespace bilibili
                     if (res.ContentEncoding == "gzip")
                     {
                         // GZIP解除
-                        using (Stream gzipStream = new System.IO.Compression.GZipStream(res.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress))
+                        using (Stream gzipStream = new GZipStream(res.GetResponseStream(), CompressionMode.Decompress))
                         using (StreamReader reader2 = new StreamReader(gzipStream, Encoding.UTF8))
                         {
                             //データ取得
@@ -797,7 +797,7 @@ namespace bilibili
                     else if (res.ContentEncoding == "deflate")
                     {
                         // Deflate解除
-                        using (Stream dfStream = new System.IO.Compression.DeflateStream(res.GetResponseStream(), System.IO.Compression.CompressionMode.Decompress))
+                        using (Stream dfStream = new DeflateStream(res.GetResponseStream(), CompressionMode.Decompress))
                         using (StreamReader reader2 = new StreamReader(dfStream, Encoding.UTF8))
                         {
                             //データ取得
@@ -994,7 +994,7 @@ namespace bilibili
                 if (nl.Count > 0)
                 {
                     Dictionary<string, string> list = new Dictionary<string, string>();
-                    foreach (System.Xml.XmlNode node in nl)
+                    foreach (XmlNode node in nl)
                     {
                         string attr = GetNodeValue(node.Attributes.GetNamedItem("bili-cid"));
                         string page = GetCompressString(node.InnerText);

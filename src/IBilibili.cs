@@ -26,56 +26,56 @@ namespace bilibili
         public bool isAppend
         {
             get { return _isAppend; }
-            set { _isAppend = (value); }
+            set { _isAppend = value; }
         }
 
         private int _limit = 1000;
         public int limit
         {
             get { return _limit; }
-            set { _limit = (value); }
+            set { _limit = value; }
         }
 
         private double _timeout = 10000;
         public double timeout
         {
             get { return _timeout; }
-            set { _timeout = (value); }
+            set { _timeout = value; }
         }
 
         private int _interval = 500;
         public int ng
         {
             get { return _interval; }
-            set { _interval = (value); }
+            set { _interval = value; }
         }
 
         private double _num1 = 0;
         public double num1
         {
             get { return _num1; }
-            set { _num1 = (value); }
+            set { _num1 = value; }
         }
 
         private double _num2 = 0;
         public double num2
         {
             get { return _num2; }
-            set { _num2 = (value); }
+            set { _num2 = value; }
         }
 
         private CookieContainer _container = new CookieContainer();
         public CookieContainer container
         {
             get { return _container; }
-            set { _container = (value); }
+            set { _container = value; }
         }
 
         private bool _isLogin = false;
         public bool isLogin
         {
             get { return _isLogin; }
-            set { _isLogin = (value); }
+            set { _isLogin = value; }
         }
 
         private string _account = "";
@@ -87,7 +87,7 @@ namespace bilibili
                 {
                     isLogin = false;
                 }
-                _account = (value);
+                _account = value;
             }
             get { return _account; }
         }
@@ -101,7 +101,7 @@ namespace bilibili
                 {
                     isLogin = false;
                 }
-                _password = (value);
+                _password = value;
             }
             get { return _password; }
         }

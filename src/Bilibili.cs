@@ -207,9 +207,9 @@ namespace bilibili
             }
 
             //img_small_url
-            XmlElement mov = xdoc.CreateElement("img_small_url");//mov
-            mov.InnerText = GetElementByFirst(doc, "pic");
-            movie.AppendChild(mov);
+            XmlElement img_small_url = xdoc.CreateElement("img_small_url");//img_small_url
+            img_small_url.InnerText = GetElementByFirst(doc, "pic");
+            movie.AppendChild(img_small_url);
 
             //user_page
             XmlElement user_page = xdoc.CreateElement("user_page");//user_page
